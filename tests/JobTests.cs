@@ -22,7 +22,7 @@ namespace Tests
 	public class JobTests
 	{
 		private static string folder = Directory.CreateDirectory( Path.Combine( Path.GetTempPath() , "joyhelper-tests" ) ).FullName;
-		protected SqliteDb db;
+		private SqliteDb db;
 
 		public JobTests()
 		{
@@ -39,13 +39,13 @@ namespace Tests
 				"insert into items ( store_id , number , pwd ) values ( 1 , 'A1' , 'p1' ) , ( 1 , 'A2' , 'p2' ) , ( 1 , 'A3' , 'p3' );" );
 		}
 
-		protected void pass( string orders )
+		private void pass( string orders )
 		{
 			File.WriteAllText( "taobao-orders.txt" , orders );
 			new API( new Market( "taobao" ) ).start();
 		}
 
-		protected List<string> rows( string sql )
+		private List<string> rows( string sql )
 		{
 			List<string> list = new List<string>();
 			using( SQLiteDataReader rs = this.db.query( sql ) )
