@@ -89,6 +89,7 @@ namespace JoyHelper
 						}
 						db.exec( sql );
 					}
+					rs.Close();
 				}
 
 				// Every order for this marketplace below 98 (ignored) or 99 (delivered) is
@@ -100,6 +101,7 @@ namespace JoyHelper
 				{
 					content = "";
 					cardIdList = "";
+					message = "";
 					orderInfo = new Api.structOrderInfo();
 					orderInfo.id = rsWait[ "order_id" ].ToString();
 					orderInfo.subject = rsWait[ "subject" ].ToString() ;
@@ -141,6 +143,7 @@ namespace JoyHelper
 								cardIdList += ",'"+ cardId + "'";
 								num ++;
 							}
+							itemsRs.Close();
 							cardIdList = cardIdList.Trim(',');
 							// When fewer cards exist than ordered, nothing is sent and no card is
 							// claimed, so the order stays at status 1 and is retried on the next
@@ -170,7 +173,7 @@ namespace JoyHelper
 						{
 							HashMap data = new HashMap();
 							data.add( "msg" , content ) ;
-							msgtxt = Util.getContent( "http://api.cardshop.example/freeCardStore.php" , data ) ;
+							msgtxt = Util.getContent( "https://api.cardshop.example/freeCardStore.php" , data ) ;
 							// An empty reply from the card URL service falls back to the plain
 							// content, so delivery still goes ahead.
 							if( string.IsNullOrEmpty( msgtxt ) )
@@ -219,14 +222,15 @@ namespace JoyHelper
 								{
 									sendSMS( this.srcName + "订单：" + orderInfo.id + "【" + orderInfo.subject + "】订单发货成功！" );
 								}
-								if( conf.get( "smsStore" ) == "1" )
+								if( conf.get( "smsStore" ) == "1" && virtualCardType )
 								{
-									// The stock alert fires when free cards are at or below
+									// For a card store, the alert fires when free cards are at or below
 									// smsStoreNumLimit; with a limit of 5 and 5 left, it is sent.
 									sql = "select count(*) as num from items where store_id = '" + storeInfo.id + "' and order_id = '' ";
 									SQLiteDataReader count = db.query( sql ) ;
 									count.Read();
 									int num = Convert.ToInt32( count["num"].ToString() );
+									count.Close();
 									if( num <= Convert.ToInt32( conf.get( "smsStoreNumLimit" ) ) )
 									{
 										sendSMS( "【" + storeInfo.name + "】库存已经不足" + conf.get( "smsStoreNumLimit" ) + "，请尽快补货，当前数量为：" + num );
@@ -238,8 +242,8 @@ namespace JoyHelper
 								sql = "update orders set status=98 where order_id='" + sqlText( orderInfo.id ) + "' ";
 								db.exec( sql );
 								break;
-							// The fallthrough message explains the failure in the SMS; case 0
-							// clears any text left from an earlier order in this run.
+							// The fallthrough message explains the failure in the SMS; it is
+							// cleared for each order, so other results send none.
 							case 3:
 								message = "备注最多不能超过125个字";
 								goto default;
@@ -259,6 +263,7 @@ namespace JoyHelper
 						}
 					}
 				}
+				rsWait.Close();
 			}
 			catch( Exception ex )
 			{
@@ -305,10 +310,12 @@ namespace JoyHelper
 						storeInfo.isSendEmail = ( rs[ "sendEmail" ].ToString() == "1" ) ? true : false ;
 						storeInfo.headerTpl = rs[ "headerTpl" ].ToString() ;
 						storeInfo.goodsTpl = rs[ "goodsTpl" ].ToString();
+						rs.Close();
 						return storeInfo;
 					}
 				}
 			}
+			rs.Close();
 			return storeInfo;
 		}
 

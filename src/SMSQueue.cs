@@ -55,6 +55,7 @@ namespace JoyHelper
 								db.exec( "delete from sms_queue where id=" + rs["id"].ToString() );
 							}
 						}
+						rs.Close();
 					}
 				}
 				catch( ThreadAbortException ex )

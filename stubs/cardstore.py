@@ -1,15 +1,17 @@
 # Stand-in for the card store service, which can't be reached from here. Serves on
 # 127.0.0.1:8123: a POST with the field msg stores the text and answers with a link to it
 # (?id=N on the same URL); a GET of that link returns the text. Texts are kept in memory.
-# The program reaches it at the URL in src/API.cs when started with http_proxy pointing here.
-from http.server import BaseHTTPRequestHandler, HTTPServer
+# The program reaches it at the https URL in src/API.cs when started with http_proxy pointing
+# here: a CONNECT is answered with TLS under the key and certificate in cardstore.pem.
+import ssl
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 texts = []
 
 class CardStore(BaseHTTPRequestHandler):
     def url(self):
-        return self.path if self.path.startswith("http") else "http://" + self.headers["Host"] + self.path
+        return self.path if self.path.startswith("http") else "https://" + self.headers["Host"] + self.path
 
     def answer(self, status, text):
         body = text.encode("utf-8")
@@ -24,6 +26,13 @@ class CardStore(BaseHTTPRequestHandler):
         texts.append(form["msg"][0])
         self.answer(200, urlsplit(self.url())._replace(query="id=" + str(len(texts))).geturl())
 
+    def do_CONNECT(self):
+        self.send_response(200)
+        self.end_headers()
+        self.request = tls.wrap_socket(self.connection, server_side=True)
+        self.setup()
+        self.handle()
+
     def do_GET(self):
         id = parse_qs(urlsplit(self.url()).query).get("id", ["0"])[0]
         if id.isdigit() and 0 < int(id) <= len(texts):
@@ -31,4 +40,6 @@ class CardStore(BaseHTTPRequestHandler):
         else:
             self.answer(404, "")
 
-HTTPServer(("127.0.0.1", 8123), CardStore).serve_forever()
+tls = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
+tls.load_cert_chain("cardstore.pem")
+ThreadingHTTPServer(("127.0.0.1", 8123), CardStore).serve_forever()

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Api;
@@ -111,10 +113,19 @@ namespace Tests
 		}
 
 		[Fact]
-		public void withoutCardStoreServiceThePlainNoteIsDelivered()
+		public void noteGoesToCardStoreOverTlsElseThePlainNoteIsDelivered()
 		{
 			this.db.exec( "update config set value='1' where name='enableCardUrl'" );
+			TcpListener proxy = new TcpListener( IPAddress.Loopback , 0 );
+			proxy.Start();
+			WebRequest.DefaultWebProxy = new WebProxy( "http://127.0.0.1:" + ( ( IPEndPoint ) proxy.LocalEndpoint ).Port );
+			string request = "";
+			Thread listen = new Thread( () => { using( TcpClient client = proxy.AcceptTcpClient() ) { request = new StreamReader( client.GetStream() ).ReadLine(); } } );
+			listen.Start();
 			this.pass( "T1\t代练\t1\tb1@example.com\n" );
+			listen.Join();
+			proxy.Stop();
+			Assert.StartsWith( "CONNECT api.cardshop.example:443 " , request );
 			Assert.Equal( new[] { "T1\t请加QQ联系 " } , File.ReadAllLines( "taobao-delivered.txt" ) );
 		}
 
@@ -134,7 +145,7 @@ namespace Tests
 			this.db.exec( "update config set value='1' where name='smsStoreNumLimit'" );
 			this.pass( "T1\t游戏点卡\t1\tb1@example.com\n" );
 			Assert.Empty( this.rows( "select msg from sms_queue where msg like '%库存已经不足%'" ) );
-			this.pass( "T1\t游戏点卡\t1\tb1@example.com\nT2\t游戏点卡\t1\tb2@example.com\n" );
+			this.pass( "T1\t游戏点卡\t1\tb1@example.com\nT2\t游戏点卡\t1\tb2@example.com\nT3\t代练\t1\tb3@example.com\n" );
 			Assert.Equal( new[] { "【游戏点卡】库存已经不足1，请尽快补货，当前数量为：1" } , this.rows( "select msg from sms_queue where msg like '%库存已经不足%'" ) );
 		}
 
