@@ -306,8 +306,8 @@ namespace JoyHelper
 						storeInfo.id = rs[ "id" ].ToString();
 						storeInfo.keywords = rs[ "keywords" ].ToString();
 						storeInfo.name = rs[ "name" ].ToString();
-						storeInfo.isAutoPutOn = ( rs[ "autoPutOn" ].ToString() == "1" ) ? true : false ;
-						storeInfo.isSendEmail = ( rs[ "sendEmail" ].ToString() == "1" ) ? true : false ;
+						storeInfo.isAutoPutOn = rs[ "autoPutOn" ].ToString() == "1" ;
+						storeInfo.isSendEmail = rs[ "sendEmail" ].ToString() == "1" ;
 						storeInfo.headerTpl = rs[ "headerTpl" ].ToString() ;
 						storeInfo.goodsTpl = rs[ "goodsTpl" ].ToString();
 						rs.Close();
