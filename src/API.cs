@@ -215,8 +215,7 @@ namespace JoyHelper
 								db.exec( sql );
 								if( storeInfo.isSendEmail )
 								{
-									string mailTo = tradeInfo.email;
-									sendEmail( mailTo , orderInfo.subject + "(" + this.srcName + "订单号：" + orderInfo.id + ")" , content );
+									sendEmail( tradeInfo.email , orderInfo.subject + "(" + this.srcName + "订单号：" + orderInfo.id + ")" , content );
 								}
 								if( conf.get( "smsSuccessSend" ) == "1" )
 								{
