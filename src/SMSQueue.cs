@@ -79,7 +79,6 @@ namespace JoyHelper
 		{
 			string account;
 			string pwd ;
-			int sendResult ;
 			if( !SMSQueue.isLogon )
 			{
 				account = conf.get( "fetionAccount" );
@@ -96,12 +95,7 @@ namespace JoyHelper
 					Thread.Sleep( 5000 );
 				}
 			}
-			sendResult = sdk.ContactControl.SendSMS.SendSMS(sdk.ContactControl.getMyself().Uri.Id, msg );
-
-			if ( sendResult == 1)
-				return true;
-			else
-				return false;
+			return sdk.ContactControl.SendSMS.SendSMS(sdk.ContactControl.getMyself().Uri.Id, msg ) == 1;
 		}
 
 		private void sdk_SDK_Error(object sender, NullStudio.Fetion_SDK.Event.SDK_ErrorEventArgs fe)
