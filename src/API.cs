@@ -82,7 +82,7 @@ namespace JoyHelper
 					// inserted and announced by SMS only once.
 					if( rs.Read() == false )
 					{
-						sql = "insert into orders ( order_id , src , subject , status ) values ( '" + sqlText( orderInfo.id ) + "' ,'" + this.src + "' ,'" + ( orderInfo.subject ?? "" ).Replace( "'" , "''" ) + "' , 0 )";
+						sql = "insert into orders ( order_id , src , subject , status ) values ( '" + sqlText( orderInfo.id ) + "' ,'" + this.src + "' ,'" + sqlText( orderInfo.subject ) + "' , 0 )";
 						if( conf.get( "smsOrderList" ) == "1" )
 						{
 							sendSMS( this.srcName + "订单：" + orderInfo.id + "【" + orderInfo.subject + "】买家已付款，等待处理" );
