@@ -17,16 +17,16 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The jobs as 开始 runs them: delivery passes: API over the Market stand-in, on a real data.db in a
+	/// The back end as 开始 runs it: delivery passes of API over the Market stand-in, on a real data.db in a
 	/// folder of the tests' own, with SMS on, the card URL off, a card store (点卡 or 充值卡,
 	/// cards A1 to A3) and a store without cards (代练).
 	/// </summary>
-	public class JobTests
+	public class BackEndTests
 	{
 		private static string folder = Directory.CreateDirectory( Path.Combine( Path.GetTempPath() , "joyhelper-tests" ) ).FullName;
 		private SqliteDb db;
 
-		public JobTests()
+		public BackEndTests()
 		{
 			Directory.SetCurrentDirectory( folder );
 			foreach( string file in Directory.GetFiles( folder , "*.txt" ) )
